@@ -120,7 +120,7 @@ internal static class ClaudeApprovalNotice {
 				if (text.Length > 0) hosts.Add(new Host { Handle = window, Title = text.ToString() });
 				return true;
 			}, IntPtr.Zero);
-			owner = ParentOf(owner);
+			if (hosts.Count == 0) owner = ParentOf(owner);
 		}
 		return hosts;
 	}
