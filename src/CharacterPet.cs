@@ -185,7 +185,7 @@ internal sealed partial class CharacterPet : Window {
 	private bool approvalPending;
 
 	// 元のキャラ用シートとACK用シート。動作は旧シートの行に倣います。
-	private readonly BitmapSource[][] ackFrames = new BitmapSource[11][];
+	private readonly BitmapSource[][] ackFrames = new BitmapSource[AckNames.Length][];
 	private bool ackMode;
 
 	// 実フレームサイズの 50% から 100%。
@@ -441,7 +441,7 @@ internal sealed partial class CharacterPet : Window {
 			if (!moved && Math.Abs(x - dragStart.X) < SystemParameters.MinimumHorizontalDragDistance
 					&& Math.Abs(y - dragStart.Y) < SystemParameters.MinimumVerticalDragDistance) return;
 			moved = true;
-			if (motion == 4) Play(0);
+			if (motion == Work) Play(0);
 			Left = x; Top = y; TrackDirection(Left);
 		};
 		sprite.MouseLeftButtonUp += delegate(object sender, MouseButtonEventArgs e) {
@@ -451,7 +451,7 @@ internal sealed partial class CharacterPet : Window {
 			// otherwise replace the tap reaction.
 			sprite.ReleaseMouseCapture();
 			// A press of 600 ms or more is never a tap; Advance has already switched it to work.
-			if (tap) Play(doubleClick ? 4 : 3);
+			if (tap) Play(doubleClick ? Work : 3);
 		};
 		PreviewKeyDown += delegate(object sender, System.Windows.Input.KeyEventArgs e) {
 			if (!dragging || e.Key != Key.Escape) return;
@@ -528,7 +528,7 @@ internal sealed partial class CharacterPet : Window {
 		sprite.RenderTransform = motion == 2 ? new ScaleTransform(-1, 1) : Transform.Identity;
 		sprite.Source = ackFrames[row][frame % 2];
 		// Row 10 is the approval notice and gets the default 550 ms.
-		timer.Interval = TimeSpan.FromMilliseconds(motion == 1 || motion == 2 ? 160 : row == 7 ? 180 : row == 4 ? 300 : 550);
+		timer.Interval = TimeSpan.FromMilliseconds(motion == 1 || motion == 2 ? 160 : row == 7 ? 180 : row == Work ? 300 : 550);
 	}
 
 	private void Play(int selected) {
@@ -564,12 +564,12 @@ internal sealed partial class CharacterPet : Window {
 	/// <summary>
 	/// Eight seconds lets all four talk lines show for two seconds each.
 	/// </summary>
-	private double ReactionSeconds() { return motion == 3 ? 8 : motion == 4 ? 4 : 2; }
+	private double ReactionSeconds() { return motion == 3 ? 8 : motion == Work ? 4 : 2; }
 
 	private void Advance() {
 		if (dragging) {
 			// 押して600ミリ秒以上動かなければ作業の動きへ。
-			if (!moved && motion != 4 && pressTime.ElapsedMilliseconds >= 600) { Play(4); return; }
+			if (!moved && motion != Work && pressTime.ElapsedMilliseconds >= 600) { Play(Work); return; }
 			// 横移動が200ミリ秒止まったら、運搬から待機に戻る。
 			if (motion == 1 || motion == 2)
 				if (sinceHorizontalMove.ElapsedMilliseconds >= 200) { Play(0); return; }
@@ -590,7 +590,7 @@ internal sealed partial class CharacterPet : Window {
 		// Carry motions fall through to idle after one pass.
 		if (motion == 0 && inactivity.Elapsed.TotalSeconds >= 60) { Play(Rest); return; }
 		// 談義と作業は、クリック後に数秒だけ見せて待機へ戻る。
-		if (motion == 0 || motion == Rest || ((motion == 3 || motion == 4)
+		if (motion == 0 || motion == Rest || ((motion == 3 || motion == Work)
 				&& inactivity.Elapsed.TotalSeconds < ReactionSeconds())) { frame = 0; ShowFrame(); return; }
 		Play(0);  // run its animation through once, then return to idle
 	}
