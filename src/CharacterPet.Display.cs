@@ -15,19 +15,18 @@ petBody.Children.Add(sprite);
 petBody.Children.Add(caption);
 petBody.Children.Add(approvalLabel);
 scene.Children.Add(petBody);
-var toolbar = new StackPanel {
+controlBar = new StackPanel {
 Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center,
 VerticalAlignment = VerticalAlignment.Bottom
 };
-controlBar = toolbar;
-smallerButton = AddButton(toolbar, "−", "小さくする", () => SetDisplayScale(displayScale - 0.1));
-largerButton = AddButton(toolbar, "＋", "大きくする（元のサイズまで）", () => SetDisplayScale(displayScale + 0.1));
-characterButton = AddButton(toolbar, ackMode ? "戻す" : "ACK", ackMode ? "オレンジちゃんに戻す" : "ACKに切り替える", () => SetAckMode(!ackMode));
+smallerButton = AddButton(controlBar, "−", "小さくする", () => SetDisplayScale(displayScale - 0.1));
+largerButton = AddButton(controlBar, "＋", "大きくする（元のサイズまで）", () => SetDisplayScale(displayScale + 0.1));
+characterButton = AddButton(controlBar, ackMode ? "戻す" : "ACK", ackMode ? "オレンジちゃんに戻す" : "ACKに切り替える", () => SetAckMode(!ackMode));
 // キャラクターだけを隠し、ボタンは常に使えるよう残す。
-visibilityButton = AddButton(toolbar, "隠す", "キャラクターを隠す（ボタンは残ります）", delegate {
+visibilityButton = AddButton(controlBar, "隠す", "キャラクターを隠す（ボタンは残ります）", delegate {
 if (petHidden) RestorePet(); else HidePet();
 });
-scene.Children.Add(toolbar);
+scene.Children.Add(controlBar);
 // The tray is created after load; CreateTray ignores repeat calls.
 Loaded += delegate { CreateTray(); Title = ackMode ? "ACK — NWエンジニア" : PetName; };
 Closed += delegate {
@@ -52,12 +51,12 @@ private void CreateTray() {
 if (tray != null || closed) return;
 tray = new System.Windows.Forms.NotifyIcon { Icon = System.Drawing.SystemIcons.Information, Text = ackMode ? "ACK — NWエンジニア" : PetName, Visible = true };
 // Tray events come from Windows Forms; each action runs through the window's dispatcher.
-tray.DoubleClick += delegate { Dispatcher.Invoke((Action)RestorePet); };
+tray.DoubleClick += delegate { Dispatcher.Invoke(RestorePet); };
 var menu = new System.Windows.Forms.ContextMenuStrip();
-menu.Items.Add("ペットを再表示", null, delegate { Dispatcher.Invoke((Action)RestorePet); });
-menu.Items.Add("ペットを隠す", null, delegate { Dispatcher.Invoke((Action)HidePet); });
-menu.Items.Add("ACK／元のキャラに切替", null, delegate { Dispatcher.Invoke((Action)(() => SetAckMode(!ackMode))); });
-menu.Items.Add("終了", null, delegate { Dispatcher.Invoke((Action)Close); });
+menu.Items.Add("ペットを再表示", null, delegate { Dispatcher.Invoke(RestorePet); });
+menu.Items.Add("ペットを隠す", null, delegate { Dispatcher.Invoke(HidePet); });
+menu.Items.Add("ACK／元のキャラに切替", null, delegate { Dispatcher.Invoke(() => SetAckMode(!ackMode)); });
+menu.Items.Add("終了", null, delegate { Dispatcher.Invoke(Close); });
 tray.ContextMenuStrip = menu;
 }
 

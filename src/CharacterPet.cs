@@ -366,9 +366,8 @@ internal sealed partial class CharacterPet : Window {
 			if (pending.Length == 1) { openRequest(pending[0]); return; }
 			var menu = new ContextMenu { PlacementTarget = approvalLabel };
 			foreach (ClaudeApprovalNotice.Request item in pending) {
-				ClaudeApprovalNotice.Request selected = item;
 				var menuItem = new MenuItem { Header = new TextBlock { Text = item.ToString() } };
-				menuItem.Click += delegate { openRequest(selected); };
+				menuItem.Click += delegate { openRequest(item); };
 				menu.Items.Add(menuItem);
 			}
 			// An empty list opens no menu.
@@ -472,8 +471,7 @@ internal sealed partial class CharacterPet : Window {
 		var menu = new ContextMenu();
 		// Resets the idle timer, so browsing the menu does not count toward the 60-second rest.
 		menu.Closed += delegate { inactivity.Restart(); };
-		int i = 0;
-		for (; i < (ackMode ? AckNames.Length : Names.Length); i++) {
+		for (int i = 0; i < (ackMode ? AckNames.Length : Names.Length); i++) {
 			int selected = i;
 			var item = new MenuItem { Header = ackMode ? AckNames[i] : Names[i] };
 			item.Click += delegate { Play(selected); };
